@@ -9,7 +9,7 @@ using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools;
 using Talveno.Controller.Object;
 using Talveno.Controller.Outlook;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 using System.Linq;
 
 namespace talveno.outlook

@@ -2,7 +2,7 @@ using HtmlAgilityPack;
 using Microsoft.Office.Interop.Outlook;
 using Talveno.Controller.Object;
 using Talveno.Controller.Outlook;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 using System;
 using System.Drawing;
 using System.Linq;

@@ -3,7 +3,7 @@ using System;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 
 namespace talveno.uninstaller
 {

@@ -1,5 +1,5 @@
 using System;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 
 namespace talveno.uninstaller
 {

@@ -7,7 +7,7 @@ using System.IO.Compression;
 using System.Runtime.Serialization.Json;
 using System.Xml;
 using Talveno.Controller.Object;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 
 namespace Talveno.Controller.Agent{
     public class Configuration{

@@ -8,7 +8,7 @@ using System.Runtime.Serialization.Json;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Reflection.Emit;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 using Talveno.Controller.Object;
 using System.Text;
 

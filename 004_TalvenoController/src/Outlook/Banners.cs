@@ -3,7 +3,7 @@ using System.Net;
 using Talveno.Controller.Object;
 using System.Runtime.Serialization.Json;
 using System.IO;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 
 namespace Talveno.Controller.Outlook
 {

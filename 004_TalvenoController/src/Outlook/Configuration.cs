@@ -6,7 +6,7 @@ using System.Xml;
 using System.Diagnostics;
 using System.Security.Principal;
 using Talveno.Controller.Agent;
-using Talveno.Controller.Shared.Action;
+using static Talveno.Controller.Shared.Action;
 
 namespace Talveno.Controller.Outlook
 {

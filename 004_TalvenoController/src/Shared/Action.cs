@@ -1001,7 +1001,7 @@ namespace Talveno.Controller.Shared
             /// <param name="Item"></param>
             /// <param name="Email"></param>
             /// <returns></returns>
-            public static string EmailTagging(Object Item, string Email)
+            public static string EmailTagging(object Item, string Email)
             {
                 string TalvenoTag = "";
                 try
@@ -1116,7 +1116,7 @@ namespace Talveno.Controller.Shared
             /// </summary>
             /// <param name="Item"></param>
             /// <returns>Total Number of email address</returns>
-            public static int GetRecipientCount(Object Item)
+            public static int GetRecipientCount(object Item)
             {
                 int Count = 0;
                 try
