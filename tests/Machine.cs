@@ -48,6 +48,24 @@ namespace talveno.tests
                 new XElement("PROMPT_RESTART", "False"))))).Save(OutlookConfig);
         }
 
+        /// <summary>
+        /// Gives the account a Windows user of its own: its data and signature folders live under a
+        /// root of their own.
+        /// </summary>
+        public static string MoveToOwnFolder(string Email)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "talveno-users", Email);
+            if (Directory.Exists(root))
+            {
+                Directory.Delete(root, true);
+            }
+            Directory.CreateDirectory(Path.Combine(root, "Microsoft", "Signatures"));
+            XDocument config = XDocument.Load(OutlookConfig);
+            config.Descendants("USER").First(u => (string)u.Element("EMAIL") == Email).Element("CURRENT_USER_DIR").Value = root + @"\talveno\";
+            config.Save(OutlookConfig);
+            return Path.Combine(root, "talveno", "TalvenoAgentConfig.xml");
+        }
+
         public static string Value(string File, string Email, string Node)
         {
             return XDocument.Load(File).Descendants("USER").First(u => (string)u.Element("EMAIL") == Email).Element(Node).Value;

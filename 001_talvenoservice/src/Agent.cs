@@ -33,6 +33,10 @@ namespace talveno.service
         {
             try
             {
+                // The debug settings file is made here (logging off), so that the server's
+                // agent_log_enabled can switch logging on.
+                Talveno.Controller.Shared.Action.ConfigurationFile.GetDebugConfig();
+
                 // Both timers first fire after 900000 ms (15 minutes), not at start, so nothing is
                 // pulled immediately after the service starts.
                 _ConfigTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.DoConfig), null, _WorkConfigInterval, _WorkConfigInterval);
@@ -167,6 +171,9 @@ namespace talveno.service
                     string strlastData = "";
                     int ServerPullingTime = 900000;
 
+                    // A key given as a key file is read again before each pull.
+                    Talveno.Controller.Shared.Action.APIAuthorization.UpdateKeyFromPath();
+
                     ArrayList OutlookUsers = Talveno.Controller.Shared.Action.ConfigurationFile.GetUsersFromTalvenoOutlookConfig();
 
                     foreach (object OutlookUser in OutlookUsers)
@@ -185,12 +192,12 @@ namespace talveno.service
                         if (!ConfigDirectory.Contains(strData))
                         {
                             ConfigDirectory.Add(strData);
-                            strlastData = strData;
+                            strlastData = OutlookUser.ToString();
                         }
                     }
 
-                    // Count 1 means all users share the same directory, which strlastData then
-                    // holds; zero users or several distinct directories pass "".
+                    // Count 1 means all users share the same directory; strlastData then holds the
+                    // user whose directory it is. Zero users or several distinct directories pass "".
                     if (ConfigDirectory.Count == 1)
                     {
                         Configuration.SetConfiguration(strlastData);

@@ -160,7 +160,7 @@ namespace talveno.service
             // 
             // TalvenoInstaller
             // 
-            this.TalvenoInstaller.ServiceName = "Terminus";
+            this.TalvenoInstaller.ServiceName = "Terminus - Signature";
             this.TalvenoInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             this.TalvenoInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.TalvenoInstaller_AfterInstall);
             // 

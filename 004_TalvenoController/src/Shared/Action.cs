@@ -367,9 +367,8 @@ namespace Talveno.Controller.Shared
                 try
                 {
                     string sigstrpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
-                    // This name differs from the one used by
-                    // CurrentUserDirectory.GetTalvenoDebugConfig, which IsDebugEnabled reads. The
-                    // file created here is therefore not the one the debug switch is read from.
+                    // The same file as CurrentUserDirectory.GetTalvenoDebugConfig, which
+                    // IsDebugEnabled reads.
                     string filename = "TalvenoDebugConfig.xml";
 
                     FilePath = sigstrpath + "\\" + filename;
