@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 // Every test works on the one machine state the product uses (shared config folder, the user's
@@ -36,6 +37,7 @@ namespace talveno.tests
                     Directory.Delete(dir, true);
                 }
             }
+            Registry.Users.DeleteSubKeyTree(Sid, false);
             Directory.CreateDirectory(SharedDir);
             Directory.CreateDirectory(SignatureDir);
             new XDocument(new XElement("USERS", Emails.Select((e, i) => new XElement("USER",

@@ -25,7 +25,6 @@ namespace talveno.tests
         /// </summary>
         private static void WriteProfile()
         {
-            Registry.Users.DeleteSubKeyTree(Machine.Sid, false);
             using (RegistryKey key = Registry.Users.CreateSubKey(ProfileKey))
             {
                 key.SetValue("Account Name", Ann);

@@ -393,9 +393,9 @@ namespace talveno.outlook
             pb.Click += new EventHandler(ImgBanner_Click);
 
             pnlDetail.Controls.Add(pb);
-            // The load runs asynchronously, so the logo shows until the banner arrives and the
-            // pane is not held up.
-            pb.LoadAsync();
+            // With WaitOnLoad off, the image at ImageLocation loads asynchronously, so the logo
+            // shows until the banner arrives and the pane is not held up. A second LoadAsync call
+            // throws where the ImageLocation setter has already started that load (Mono).
         }
         private void AddRadioButton(Panel pnlDetail, string ID, string Name, Font font, Padding pad, bool select = false)
         {

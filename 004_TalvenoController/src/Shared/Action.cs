@@ -2471,11 +2471,9 @@ namespace Talveno.Controller.Shared
                                 // A missing value under RegKeyName throws here. The empty catch
                                 // then returns the banner name that was set at the top.
                                 OutlookReplySig = registrykey.GetValue(RegKeyName).ToString();
-                                // The compare is case-insensitive on the registry side only.
-                                // GetSignatureName returns mixed case, such as "Talveno", so
-                                // "talveno" never equals it, and this branch runs even when the
-                                // banner is already the default.
-                                if (OutlookReplySig.ToLower().Trim() != Talveno.GetSignatureName(Email))
+                                // The compare ignores case on both sides, so a banner that is
+                                // already the default does not flag a restart again.
+                                if (OutlookReplySig.ToLower().Trim() != Talveno.GetSignatureName(Email).ToLower())
                                 {
                                     // A different default in the client means the banner is not
                                     // active yet, so the client is flagged for a restart.
