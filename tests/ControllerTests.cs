@@ -111,5 +111,31 @@ namespace talveno.tests
             Assert.False(File.Exists(APIAuthorization.GetAuthorizationFile()));
             Assert.Equal("", APIAuthorization.GetAuthorizationKey());
         }
+    
+        [Fact]
+        public void DebugLogWritesOnlyWhileSwitchedOnAndIsClearedWhenLarge()
+        {
+            Machine.Reset();
+            string log = Path.Combine(Machine.SharedDir, "TalvenoDebugLog.txt");
+
+            ConfigurationFile.GetDebugConfig();
+            DebugTracking.WriteDebugLine("Test", "while off");
+            Assert.False(DebugTracking.IsDebugEnabled());
+            Assert.False(File.Exists(log));
+
+            DebugTracking.SetDebugLogging(true);
+            DebugTracking.WriteDebugLine("Test", "first, line");
+            DebugTracking.WriteDebugLine("Test", "first, line");
+            Assert.True(DebugTracking.IsDebugEnabled());
+            Assert.Single(File.ReadAllLines(log), l => l.StartsWith("Test,first~ line,"));
+
+            File.WriteAllText(Path.Combine(Machine.SharedDir, "TalvenoDebugLog_Sent.txt"), "sent");
+            DebugTracking.ClearLogFile();
+            Assert.True(File.Exists(log));
+            Assert.False(File.Exists(Path.Combine(Machine.SharedDir, "TalvenoDebugLog_Sent.txt")));
+            File.AppendAllText(log, new string('x', 100001));
+            DebugTracking.ClearLogFile();
+            Assert.False(File.Exists(log));
+        }
     }
 }
