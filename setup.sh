@@ -12,8 +12,11 @@ DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mono-4.0-ser
 grep -q "signatures.example" /etc/hosts || echo "127.0.0.1 signatures.example signature-service.example campaigns.example" >> /etc/hosts
 cert=stubs/TalvenoServices/cert
 if [ ! -f $cert/cert.pem ]; then
+    # Each certificate gets a subject of its own: Mono's store names its files by the subject,
+    # so a new certificate is never taken for an older one.
     mkdir -p $cert
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout $cert/key.pem -out $cert/cert.pem -subj "/CN=Talveno services stand-in" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout $cert/key.pem -out $cert/cert.pem \
+        -subj "/CN=Talveno services stand-in $(date +%s%N)" \
         -addext "subjectAltName=DNS:signatures.example,DNS:signature-service.example,DNS:campaigns.example" 2>/dev/null
 fi
-cert-sync $cert/cert.pem >/dev/null
+cert-sync --user $cert/cert.pem >/dev/null
