@@ -101,6 +101,15 @@ namespace talveno.tests
             Assert.Contains("Engineer", File.ReadAllText(Path.Combine(Machine.Value(Machine.AgentConfig, Bob, "SIGNATURE_BACKUP_DIR").Replace('\\', '/'), "NEW.htm")));
         }
 
+        private static void Install(string Parameter, string Value)
+        {
+            ProjectInstaller installer = new ProjectInstaller();
+            installer.Context = new InstallContext(null, new string[0]);
+            installer.Context.Parameters[Parameter] = Value;
+            // Mono cannot register a service, so what follows the key may throw here.
+            Record.Exception(() => installer.Install(new Hashtable()));
+        }
+
         [Fact]
         public void InstallStoresTheGivenKeyOrTheKeyFilesContents()
         {
@@ -108,15 +117,10 @@ namespace talveno.tests
             string keyFile = Path.Combine(Machine.SharedDir, "key.txt");
             File.WriteAllText(keyFile, "file-key");
 
-            foreach (string[] parameter in new[] { new[] { "AuthKey", "|given-key|" }, new[] { "AuthPath", keyFile } })
-            {
-                ProjectInstaller installer = new ProjectInstaller();
-                installer.Context = new InstallContext(null, new string[0]);
-                installer.Context.Parameters[parameter[0]] = parameter[1];
-                // Mono cannot register a service, so what follows the key may throw here.
-                Record.Exception(() => installer.Install(new Hashtable()));
-            }
+            Install("AuthKey", "|given-key|");
+            Assert.Equal("given-key", APIAuthorization.GetAuthorizationKey());
 
+            Install("AuthPath", keyFile);
             Assert.Equal("file-key", APIAuthorization.GetAuthorizationKey());
         }
     }
