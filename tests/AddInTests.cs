@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Tools;
@@ -86,10 +85,8 @@ namespace talveno.tests
         {
             Machine.Reset(Ann);
             Services.WriteUser(Ann);
-            XDocument config = XDocument.Load(Machine.OutlookConfig);
-            config.Descendants("PROMPT_RESTART").Single().Value = "True";
-            config.Descendants("CURRENT_PROFILE").Single().Value = "False";
-            config.Save(Machine.OutlookConfig);
+            Machine.SetOutlookValue(Ann, "PROMPT_RESTART", "True");
+            Machine.SetOutlookValue(Ann, "CURRENT_PROFILE", "False");
 
             StartOutlook(out TalvenoAddIn addIn);
 

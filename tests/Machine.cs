@@ -62,10 +62,15 @@ namespace talveno.tests
                 Directory.Delete(root, true);
             }
             Directory.CreateDirectory(Path.Combine(root, "Microsoft", "Signatures"));
-            XDocument config = XDocument.Load(OutlookConfig);
-            config.Descendants("USER").First(u => (string)u.Element("EMAIL") == Email).Element("CURRENT_USER_DIR").Value = root + @"\talveno\";
-            config.Save(OutlookConfig);
+            SetOutlookValue(Email, "CURRENT_USER_DIR", root + @"\talveno\");
             return Path.Combine(root, "talveno", "TalvenoAgentConfig.xml");
+        }
+
+        public static void SetOutlookValue(string Email, string Node, string Value)
+        {
+            XDocument config = XDocument.Load(OutlookConfig);
+            config.Descendants("USER").First(u => (string)u.Element("EMAIL") == Email).Element(Node).Value = Value;
+            config.Save(OutlookConfig);
         }
 
         public static string Value(string File, string Email, string Node)

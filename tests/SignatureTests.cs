@@ -52,6 +52,8 @@ namespace talveno.tests
             {
                 Assert.Equal("Talveno", key.GetValue("New Signature"));
             }
+            Assert.Equal("True", Machine.Value(Machine.OutlookConfig, Ann, "PROMPT_RESTART"));
+            Machine.SetOutlookValue(Ann, "PROMPT_RESTART", "False");
 
             Services.WriteUser(Ann, "overwrite", "Director");
             new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Ann, true, "");
@@ -59,6 +61,7 @@ namespace talveno.tests
             Assert.Contains("Engineer", File.ReadAllText(Path.Combine(BackupDir(), "BACKUP.htm")));
             Assert.Contains("Director", File.ReadAllText(Path.Combine(BackupDir(), "NEW.htm")));
             Assert.Contains("Director", Signature("Talveno.htm"));
+            Assert.Equal("False", Machine.Value(Machine.OutlookConfig, Ann, "PROMPT_RESTART"));
         }
 
         [Fact]
