@@ -78,6 +78,18 @@ namespace talveno.tests
             Assert.Contains("c_" + Services.SpringBanner, html);
             Assert.True(html.IndexOf("Work team") < html.IndexOf("c_" + Services.SpringBanner));
             Assert.Equal("Work", Machine.Value(Machine.AgentConfig, Ann, "NEW_SIGNATURE_DEFAULT_NAME"));
+
+            // The refresh takes the previous banner out and adds the new one, once.
+            string record = Path.Combine(Services.DataDir, Ann + ".json");
+            File.WriteAllText(record, File.ReadAllText(record).Replace(Services.SpringBanner, "summer0offer0banner00003"));
+            new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Ann, true, "");
+
+            html = Signature("Talveno.htm");
+            Assert.Equal(html.IndexOf("Work team"), html.LastIndexOf("Work team"));
+            Assert.Contains("c_summer0offer0banner00003", html);
+            Assert.DoesNotContain("c_" + Services.SpringBanner, html);
+            Assert.DoesNotContain("Test User", html);
+            Assert.DoesNotContain("Engineer", html);
         }
 
         [Fact]
