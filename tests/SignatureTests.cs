@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Microsoft.Win32;
 using Talveno.Controller.Object;
 using Xunit;
@@ -31,6 +33,7 @@ namespace talveno.tests
                 key.SetValue("New Signature", "Work");
             }
             File.WriteAllText(Path.Combine(Machine.SignatureDir, "Work.htm"), "<html><body><p>Ann, Work team</p></body></html>");
+            File.WriteAllText(Path.Combine(Machine.SignatureDir, "Work.rtf"), "{\\rtf1 Ann, Work team}");
         }
 
         [Fact]
@@ -62,6 +65,7 @@ namespace talveno.tests
             Assert.Contains("Director", File.ReadAllText(Path.Combine(BackupDir(), "NEW.htm")));
             Assert.Contains("Director", Signature("Talveno.htm"));
             Assert.Equal("False", Machine.Value(Machine.OutlookConfig, Ann, "PROMPT_RESTART"));
+            Assert.Equal("Work", Machine.Value(Machine.AgentConfig, Ann, "NEW_SIGNATURE_DEFAULT_NAME"));
         }
 
         [Fact]
@@ -78,6 +82,7 @@ namespace talveno.tests
             Assert.Contains("c_" + Services.SpringBanner, html);
             Assert.True(html.IndexOf("Work team") < html.IndexOf("c_" + Services.SpringBanner));
             Assert.Equal("Work", Machine.Value(Machine.AgentConfig, Ann, "NEW_SIGNATURE_DEFAULT_NAME"));
+            Assert.Equal("{\\rtf1 Ann, Work team}", Signature("Talveno.rtf"));
 
             // The refresh takes the previous banner out and adds the new one, once.
             string record = Path.Combine(Services.DataDir, Ann + ".json");
@@ -90,6 +95,57 @@ namespace talveno.tests
             Assert.DoesNotContain("c_" + Services.SpringBanner, html);
             Assert.DoesNotContain("Test User", html);
             Assert.DoesNotContain("Engineer", html);
+        }
+
+        [Fact]
+        public void AppendWithoutARegistryDefaultUsesTheBannerThenTheOneOwnSignature()
+        {
+            Machine.Reset(Ann);
+            Services.WriteUser(Ann, "append");
+
+            // No signature of the user's own: the banner alone becomes the signature.
+            new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Ann, false, "Full");
+            Assert.Contains("c_" + Services.SpringBanner, Signature("Talveno.htm"));
+
+            // One signature of the user's own beside the banner is the user's default.
+            File.WriteAllText(Path.Combine(Machine.SignatureDir, "Work.htm"), "<html><body><p>Ann, Work team</p></body></html>");
+            new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Ann, true, "");
+            Assert.Equal("Work", Machine.Value(Machine.AgentConfig, Ann, "NEW_SIGNATURE_DEFAULT_NAME"));
+        }
+
+        [Fact]
+        public void AppendWithRoamingSignaturesWritesTheRoamingName()
+        {
+            Machine.Reset(Ann);
+            WriteProfile();
+            Registry.Users.CreateSubKey(Machine.Sid + @"\Software\Microsoft\Office\16.0\Outlook\Setup").Close();
+            Services.WriteUser(Ann, "append");
+
+            new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Ann, false, "Full");
+
+            string html = Signature("Talveno (" + Ann + ").htm");
+            Assert.Contains("Work team", html);
+            Assert.Contains("c_" + Services.SpringBanner, html);
+        }
+
+        [Fact]
+        public void FailedRegistrationOfOneAccountKeepsTheOthersData()
+        {
+            const string Bob = "bob@tests.example";
+            Machine.Reset(Ann, Bob);
+            Services.WriteUser(Ann);
+            Services.WriteUser(Bob);
+            new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Ann, false, "Full");
+            string annSignature = Path.Combine(BackupDir(), "NEW.htm");
+            XDocument outlookConfig = XDocument.Load(Machine.OutlookConfig);
+            outlookConfig.Descendants("OUTLOOK_VERSION").Last().Remove();
+            outlookConfig.Save(Machine.OutlookConfig);
+
+            // Bob's account lacks a value, so his registration fails; Ann's data stays.
+            new Talveno.Controller.Agent.Signature().SetTalvenoSignature(Bob, false, "Full");
+
+            Assert.True(File.Exists(annSignature));
+            Assert.Equal(BackupDir(), Path.GetDirectoryName(annSignature));
         }
 
         [Fact]

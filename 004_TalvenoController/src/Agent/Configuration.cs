@@ -96,9 +96,10 @@ namespace Talveno.Controller.Agent{
                 String VersionToUpdate = "";
 
                 foreach (String Email in foundAccounts){
-                    if (EmailInput == "" || EmailInput == Email){
+                    if (EmailInput == "" || EmailInput.ToLower() == Email.ToLower()){
 
                 
+                        VersionToUpdate = "";
                         Version = ConfigurationFile.GetTalvenoConfigValue("TALVENO_VERSION", Email);
                         VersionApp = ConfigurationFile.GetTalvenoConfigValue("TALVENO_APP_VERSION", Email);
                         URL = "https://signature-service.example/configuration/" + Email.Trim() + "?agent=" + Version + "-" + VersionApp;
@@ -134,7 +135,6 @@ namespace Talveno.Controller.Agent{
                                 // Get the version number from the path provided
                                 String[] buildNumbers = Path.GetDirectoryName(CA.configuration.agent_remote_update_path.Trim()).Split('\\');
                                 if (buildNumbers.Length > 1){
-                                    Int32.TryParse(buildNumbers[buildNumbers.Length - 1].Trim().Replace(".",""), out IntVersion);
                                     FileVersionNumber = buildNumbers[buildNumbers.Length - 1].Split('.').Length;
 
                                     switch (FileVersionNumber){
@@ -147,11 +147,20 @@ namespace Talveno.Controller.Agent{
                                         case 3:
                                             VersionToUpdate = buildNumbers[buildNumbers.Length - 1] + ".0";
                                             break;
+                                        case 4:
+                                            VersionToUpdate = buildNumbers[buildNumbers.Length - 1];
+                                            break;
                                     }   
+                                    // The remote version, in four parts, is cut to the same first five
+                                    // characters as the stored version below, so equal versions compare equal.
+                                    if (VersionToUpdate.Length > 5){
+                                        Int32.TryParse(VersionToUpdate.Substring(0,5).Replace(".",""), out IntVersion);
+                                    }
                                 }
                                 if (Version.Length > 5){
-                                    Version = Version.Substring(0,5).Trim().Replace(".", "");
+                                    Version = Version.Substring(0,5);
                                 }
+                                Version = Version.Trim().Replace(".", "");
 
                                 if (Convert.ToInt32(Version) < IntVersion){
 
@@ -164,10 +173,9 @@ namespace Talveno.Controller.Agent{
                                             File.Delete(UpdateAgent);
                                         }
 
-                                        WebClient webClient = new WebClient();
-
-                                        webClient.DownloadFile(CA.configuration.agent_remote_update_path.Trim(), UpdateAgent);
-                                        webClient.Dispose();
+                                        using (WebClient webClient = new WebClient()){
+                                            webClient.DownloadFile(CA.configuration.agent_remote_update_path.Trim(), UpdateAgent);
+                                        }
                                     }
                                 }
                             }
@@ -178,6 +186,8 @@ namespace Talveno.Controller.Agent{
 
             }catch(Exception err){
                 ErrorTracking.WriteEventException("Talveno", 80003, err);
+                // SetConfiguration reports the failure.
+                throw;
             }
         }
 

@@ -218,9 +218,9 @@ namespace Talveno.Controller.Agent
                                 outlookVersion = oValue.SelectSingleNode("OUTLOOK_VERSION").InnerText.Trim();
 
                                 bool updatefile = false;
-                                // This Contains is case-sensitive, while the match above ignores
-                                // case. An address stored in a different case is treated as new.
-                                if (!_Users.Contains(userEmail))
+                                // Like the match above, this ignores case, so an address stored in
+                                // a different case is not added again.
+                                if (!_Users.Cast<string>().Any(u => u.ToLower().Trim() == userEmail.ToLower()))
                                 {
                                     AddNode(xmlDoc_Agent, profileName, userEmail, outlookVersion);
                                     updatefile = true;
@@ -242,17 +242,15 @@ namespace Talveno.Controller.Agent
             }
             catch (Exception ex)
             {
-                // On any failure the whole Talveno root directory is deleted and recreated. This
-                // wipes every user's agent config and backup folders before the single rebuild
-                // with RetryUpdate false.
-                if (RetryUpdate)
+                // Only an agent config that cannot be read is rebuilt: that file alone is deleted
+                // before the single rebuild with RetryUpdate false. Other failures, such as a
+                // missing value in the Outlook config, are logged and leave every user's data.
+                if (RetryUpdate && ex is XmlException)
                 {
                     _Logs.Add("UpdateConfigFile|Retry Update");
-                    string talvenoRdir = CurrentUserDirectory.GetTalvenoRoot();
-                    if (Directory.Exists(talvenoRdir))
+                    if (File.Exists(_ConfigFileAgent))
                     {
-                        Directory.Delete(talvenoRdir, true);
-                        Directory.CreateDirectory(talvenoRdir);
+                        File.Delete(_ConfigFileAgent);
                     }
 
                     CreateXmlConfigFile(Email, false);
@@ -429,7 +427,7 @@ namespace Talveno.Controller.Agent
 
         /// <summary>
         /// With an empty Email every user node is processed. Otherwise only the node whose EMAIL
-        /// matches exactly (case-sensitive) is processed. The config is saved once after all nodes,
+        /// matches, ignoring case, is processed. The config is saved once after all nodes,
         /// and activation runs only after that save.
         /// </summary>
         private void GetSignature(string Email)
@@ -470,7 +468,7 @@ namespace Talveno.Controller.Agent
                         {
                             userEmail = oValue.SelectSingleNode("EMAIL").InnerText.Trim();
 
-                            if (Email.Trim() == "" || Email == userEmail)
+                            if (Email.Trim() == "" || Email.ToLower() == userEmail.ToLower())
                             {
                                 profileName = oValue.SelectSingleNode("ACCOUNT_NAME").InnerText.Trim();
                                 outlookVersion = oValue.SelectSingleNode("OUTLOOK_VERSION").InnerText.Trim();
@@ -503,6 +501,7 @@ namespace Talveno.Controller.Agent
                                                 isFinished = true;
                                                 break;
                                             }
+                                            agentUserLink = "";
                                         }
                                         
                                         // Stops at the first qualifying link. The flag is reset so
@@ -516,8 +515,8 @@ namespace Talveno.Controller.Agent
                                         m = m.NextMatch();
                                     }
                                     
-                                    // If no anchor qualifies, AGENT_USER_LINK is set to the last
-                                    // segment seen, not to an empty string.
+                                    // If no anchor qualifies, AGENT_USER_LINK is set to an empty
+                                    // string.
                                     oValue.SelectSingleNode("AGENT_USER_LINK").InnerText = agentUserLink;
                                     agentUserLink = "";
 

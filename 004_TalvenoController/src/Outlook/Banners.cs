@@ -13,7 +13,7 @@ namespace Talveno.Controller.Outlook
 
         /// <summary>
         /// Without recipients only the user is sent. With recipients the single recipient string is
-        /// added as a second query value. Neither is URL-encoded.
+        /// added as a second query value. Both are URL-encoded.
         /// </summary>
         public UserBanner GetUserBanners(string Email, bool HasRecipients = false, string Recipient = "")
         {
@@ -21,11 +21,11 @@ namespace Talveno.Controller.Outlook
             {
                 if (!HasRecipients)
                 {
-                    BannerURL = "https://campaigns.example/campaign_selection?user=" + Email;
+                    BannerURL = "https://campaigns.example/campaign_selection?user=" + Uri.EscapeDataString(Email);
                 }
                 else
                 {
-                    BannerURL = String.Format("https://campaigns.example/campaign_selection?user={0}&recipient={1}", Email, Recipient);
+                    BannerURL = String.Format("https://campaigns.example/campaign_selection?user={0}&recipient={1}", Uri.EscapeDataString(Email), Uri.EscapeDataString(Recipient));
                 }
 
                 UserBanner ub = new UserBanner();

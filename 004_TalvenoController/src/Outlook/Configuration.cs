@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Collections;
+using System.Linq;
 using System.Xml;
 using System.Diagnostics;
 using System.Security.Principal;
@@ -181,9 +182,9 @@ namespace Talveno.Controller.Outlook
 
                 _Logs.Add("UpdateConfigFile|USERS COUNT IN CONFIG - " + _Users.Count);
 
-                // Contains is case-sensitive, so an address in a different case gets a second
-                // node.
-                if (_Users.Count == 0 || !_Users.Contains(_Email))
+                // The address is matched ignoring case, as the config lookups match it, so an
+                // address in a different case marks the existing node as current.
+                if (_Users.Count == 0 || !_Users.Cast<string>().Any(u => u.ToLower().Trim() == _Email.ToLower()))
                 {
                     _Logs.Add("UpdateConfigFile|USERS DOES NOT EXIST IN CONFIG " + _Email);
                     XmlElement xmlnode = xmldoc.CreateElement("USER");

@@ -1263,8 +1263,8 @@ namespace Talveno.Controller.Shared
             /// <returns></returns>
             public static string GetSignatureName(string Email)
             {
-                // Every caller compares names with this result. A lowercased registry value
-                // therefore never equals the mixed-case "Talveno".
+                // Callers compare names with this result ignoring case, since registry values and
+                // file names are lowercased before the compare.
                 string SignatureName = "Talveno";
                 try
                 {
@@ -1282,8 +1282,8 @@ namespace Talveno.Controller.Shared
                                 SignatureName = "Talveno (" + Email + ")";
                             }
                             // This block runs on every call for 16.0 clients, including the many
-                            // calls made only to build a path, so each lookup also deletes and
-                            // recreates placeholder files.
+                            // calls made only to build a path, so each lookup also deletes the
+                            // other name's files and creates any missing placeholder files.
                             try
                             {
                                 //Remove any roaming temp files that may have accidently been created
@@ -1316,17 +1316,16 @@ namespace Talveno.Controller.Shared
 
                                 //Create roaming temp files to make it appear with roaming signatures in Outlook 2016
                                 DirName = SignatureName.Replace(".htm", "");
-                                // The FileStreams returned by File.Create are not closed here, so
-                                // the empty files stay open until the streams are finalized. A
-                                // second call before then can fail to delete them, and the empty
-                                // catch hides that failure.
-                                File.Create(SignatureDir + @"\" + DirName + ".rtf");
-                                File.Create(SignatureDir + @"\" + DirName + ".txt");
+                                // OpenOrCreate makes an empty file only where none exists, so a
+                                // copied or edited file keeps its content, and each stream is
+                                // closed at once.
+                                File.Open(SignatureDir + @"\" + DirName + ".rtf", FileMode.OpenOrCreate).Close();
+                                File.Open(SignatureDir + @"\" + DirName + ".txt", FileMode.OpenOrCreate).Close();
                                 string DirFolder = DirName + "_files";
                                 Directory.CreateDirectory(SignatureDir + @"\" + DirFolder);
-                                File.Create(SignatureDir + @"\" + DirFolder + @"\colorschememapping.xml");
-                                File.Create(SignatureDir + @"\" + DirFolder + @"\filelist.xml");
-                                File.Create(SignatureDir + @"\" + DirFolder + @"\themedata.thmx");
+                                File.Open(SignatureDir + @"\" + DirFolder + @"\colorschememapping.xml", FileMode.OpenOrCreate).Close();
+                                File.Open(SignatureDir + @"\" + DirFolder + @"\filelist.xml", FileMode.OpenOrCreate).Close();
+                                File.Open(SignatureDir + @"\" + DirFolder + @"\themedata.thmx", FileMode.OpenOrCreate).Close();
                             }
                             catch
                             {
@@ -1414,11 +1413,11 @@ namespace Talveno.Controller.Shared
                         RegistrySettings.SaveIESecurity(InputEmail);
                         RegistrySettings.SaveOutlookLinkImage(InputEmail);
                     }
-                    // The "Talveno" temp file is removed on every call, whether or not activation
-                    // ran.
-                    if (File.Exists(MSPath + @"\Talveno"))
+                    // The bare signature-name temp file is removed on every call, whether or not
+                    // activation ran.
+                    if (File.Exists(MSPath + @"\" + GetSignatureName(OutlookAddress)))
                     {
-                        File.Delete(MSPath + @"\Talveno");
+                        File.Delete(MSPath + @"\" + GetSignatureName(OutlookAddress));
                     }
                     Success = true;
                 }
@@ -1566,7 +1565,7 @@ namespace Talveno.Controller.Shared
                             DebugTracking.WriteDebugLine("Shared Action", "ChangeTalvenoSignatureContent - CHANGE CONTENT NEW FILE PATH " + SignatureFile);
                             if (File.Exists(SignatureFile))
                             {
-                                string[] FileContent = File.ReadAllLines(SignatureFile);
+                                string[] FileContent = File.ReadAllLines(SignatureFile, System.Text.Encoding.GetEncoding(1252));
                                 string NewFileContent = "";
                                 foreach (string content in FileContent)
                                 {
@@ -1623,10 +1622,9 @@ namespace Talveno.Controller.Shared
                     // never overwritten.
                     if (File.Exists(SignatureDirectory + GetSignatureName(Email) + ".htm") == false)
                     {
-                        // DefaultName is lowercased but GetSignatureName is not, so a default
-                        // named "Talveno" still counts as different unless the cases match
-                        // exactly.
-                        if (DefaultName.ToLower().Trim() != GetSignatureName(Email) && (DefaultName.Trim().Length > 0))
+                        // The compare ignores case on both sides, so a default that is the
+                        // banner itself takes the fallback below.
+                        if (DefaultName.ToLower().Trim() != GetSignatureName(Email).ToLower() && (DefaultName.Trim().Length > 0))
                         {
                             string FilePath = SignatureDirectory + DefaultName + ".htm";
                             if (File.Exists(FilePath))
@@ -1731,8 +1729,8 @@ namespace Talveno.Controller.Shared
                 try
                 {
                     string SignatureDirectory = CurrentUserDirectory.GetOutlookSignature(Email);
-                    // MSPath ends with a backslash, so MSPath + @"\Talveno" has a double separator,
-                    // which Windows path handling accepts.
+                    // SignatureDirectory ends with a backslash, so the bare signature-name file read
+                    // below has a double separator, which Windows path handling accepts.
                     DebugTracking.WriteDebugLine("Shared Action", "AppendCampaign - PATH " + SignatureDirectory);
                     string FilePath = SignatureDirectory + GetSignatureName(Email) + ".htm";
                     // This read throws if the banner .htm is missing, which skips the whole merge.
@@ -1757,10 +1755,10 @@ namespace Talveno.Controller.Shared
                         // name, not the .htm that FilePath points to.
                         File.Copy(APath + @"\NEW.htm", CurrentUserDirectory.GetOutlookSignature(Email) + GetSignatureName(Email), true);
                     }
-                    // The banner content is read from a file named "Talveno" in the Signatures
-                    // folder, and ActivateTalvenoSignature deletes that file after activation.
-                    // This step therefore depends on that file being present when it runs.
-                    string[] lineOfContents2 = File.ReadAllLines(SignatureDirectory + @"\Talveno", System.Text.Encoding.GetEncoding(1252));
+                    // The banner content is read from the bare signature-name file copied above,
+                    // and ActivateTalvenoSignature deletes that file after activation. This step
+                    // therefore depends on that file being present when it runs.
+                    string[] lineOfContents2 = File.ReadAllLines(SignatureDirectory + @"\" + GetSignatureName(Email), System.Text.Encoding.GetEncoding(1252));
                     File.Delete(FilePath2);
                     //Append user sig to campaign
                     foreach (string line in lineOfContents2)
@@ -1859,7 +1857,7 @@ namespace Talveno.Controller.Shared
                     string Location = CurrentUserDirectory.GetOutlookSignature(Email) + SigName + ".htm";
                     // The registry default is used only if it is not the banner and its .htm
                     // exists.
-                    if ((SigName.ToLower().Trim() != GetSignatureName(Email)) && (File.Exists(Location)))
+                    if ((SigName.ToLower().Trim() != GetSignatureName(Email).ToLower()) && (File.Exists(Location)))
                     {
                         DefaultName = SigName;
                     }
@@ -1876,7 +1874,7 @@ namespace Talveno.Controller.Shared
                             // A ".htm" file other than the banner counts as a candidate. If
                             // exactly one is found it becomes the default, and if more than one is
                             // found the choice is ambiguous and the banner is used.
-                            if ((itemName.Trim().ToLower().Contains(@".htm")) && (itemName.Trim().ToLower() != (GetSignatureName(Email))))
+                            if ((itemName.Trim().ToLower().Contains(@".htm")) && (itemName.Trim().ToLower() != (GetSignatureName(Email) + ".htm").ToLower()))
                             {
                                 DirCount = DirCount + 1;
                                 // Splitting on ".htm" keeps the text before the first occurrence.
@@ -2653,11 +2651,9 @@ namespace Talveno.Controller.Shared
                                 {
                                     if (tempKey.SubKeyCount > 0)
                                     {
-                                        // Path is extended before the recursion and is not
-                                        // shortened again when the branch finds nothing. A later
-                                        // sibling is then looked up under the deeper path, which
-                                        // only works while the profile is found in the first
-                                        // branch searched.
+                                        // Path is extended before the recursion and set back
+                                        // when the branch finds nothing, so a later sibling is
+                                        // looked up under this key's own path.
                                         Path = Path + @"\" + tempKeyName;
                                         // The recursive call writes Done through the ref and also
                                         // returns it, so both agree when control comes back here.
@@ -2666,6 +2662,7 @@ namespace Talveno.Controller.Shared
                                         {
                                             break;
                                         }
+                                        Path = PreviousPath;
                                     }
                                     else
                                     {
@@ -2790,7 +2787,7 @@ namespace Talveno.Controller.Shared
                             // The previous default is recorded only when it differs from the
                             // banner name. Running this again after activation keeps the first
                             // recorded default and does not overwrite it with the banner name.
-                            if ((TalvenoDefaultSig != null) && (TalvenoDefaultSig.ToString().ToLower().Trim() != Talveno.GetSignatureName(Email)))
+                            if ((TalvenoDefaultSig != null) && (TalvenoDefaultSig.ToString().ToLower().Trim() != Talveno.GetSignatureName(Email).ToLower()))
                             {
                                 // The previous default is saved to the agent config before the
                                 // registry is changed, so an uninstall can restore it later.
