@@ -110,7 +110,8 @@ namespace talveno.tests
             Ribbon ribbon = StartOutlook(out TalvenoAddIn addIn);
             MailItem mail = Mail(File.ReadAllText(Path.Combine(Machine.SignatureDir, "Talveno.htm")), "bob@tests.example", "carl@client.example");
 
-            ribbon.btnBanners_Click(new RibbonControl { Context = new Inspector { CurrentItem = mail } });
+            Inspector first = new Inspector { CurrentItem = mail };
+            ribbon.btnBanners_Click(new RibbonControl { Context = first });
             Control window = ShownPane(addIn);
 
             Assert.Contains("2 options", LabelText(window));
@@ -124,7 +125,13 @@ namespace talveno.tests
             Assert.DoesNotContain(Services.SpringBanner, mail.HTMLBody);
             Assert.Contains("height=\"60\"", mail.HTMLBody);
 
-            ribbon.btnBanners_Click(new RibbonControl { Context = new Inspector { CurrentItem = mail } });
+            // Each compose window toggles its own pane.
+            Inspector second = new Inspector { CurrentItem = Mail(mail.HTMLBody, "carl@client.example") };
+            ribbon.btnBanners_Click(new RibbonControl { Context = second });
+            Assert.Equal(2, addIn.CustomTaskPanes.Count);
+            ribbon.btnBanners_Click(new RibbonControl { Context = second });
+            Assert.Same(first, Assert.Single(addIn.CustomTaskPanes).Window);
+            ribbon.btnBanners_Click(new RibbonControl { Context = first });
             Assert.Empty(addIn.CustomTaskPanes);
             window.Dispose();
         }

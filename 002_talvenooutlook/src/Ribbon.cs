@@ -93,11 +93,13 @@ namespace talveno.outlook
         {
             try
             {
-                // This works as a toggle: any open pane is closed, and a new pane opens only when
-                // none is open. Only index 0 is removed, so the code assumes one pane at most.
-                if (Globals.TalvenoAddIn.CustomTaskPanes.Any())
+                // This works as a toggle for the window the button is in: its open pane is closed,
+                // and a new pane opens only when it has none. A compose pane belongs to its
+                // Inspector, and the inline pane to the main window.
+                Microsoft.Office.Tools.CustomTaskPane pane = Globals.TalvenoAddIn.CustomTaskPanes.FirstOrDefault(p => (p.Window as Inspector) == (control.Context as Inspector));
+                if (pane != null)
                 {
-                    Globals.TalvenoAddIn.CustomTaskPanes.RemoveAt(0);
+                    Globals.TalvenoAddIn.CustomTaskPanes.Remove(pane);
                 }
                 else
                 {
@@ -113,9 +115,10 @@ namespace talveno.outlook
         {
             try
             {
-                if (Globals.TalvenoAddIn.CustomTaskPanes.Any())
+                Microsoft.Office.Tools.CustomTaskPane pane = Globals.TalvenoAddIn.CustomTaskPanes.FirstOrDefault(p => (p.Window as Inspector) == (control.Context as Inspector));
+                if (pane != null)
                 {
-                    Globals.TalvenoAddIn.CustomTaskPanes.RemoveAt(0);
+                    Globals.TalvenoAddIn.CustomTaskPanes.Remove(pane);
                 }
                 else
                 {
@@ -194,10 +197,7 @@ namespace talveno.outlook
                 Microsoft.Office.Tools.CustomTaskPane cstp = (Microsoft.Office.Tools.CustomTaskPane)sender;
                 if (!cstp.Visible)
                 {
-                    if (Globals.TalvenoAddIn.CustomTaskPanes.Any())
-                    {
-                        Globals.TalvenoAddIn.CustomTaskPanes.RemoveAt(0);
-                    }
+                    Globals.TalvenoAddIn.CustomTaskPanes.Remove(cstp);
                 }
             }
             catch (System.Exception ex)
@@ -206,7 +206,8 @@ namespace talveno.outlook
             }
         }
         /// <summary>
-        /// Closes the pane when the inline response is no longer the item it was built for.
+        /// Closes the main window's pane when the inline response is no longer the item it was
+        /// built for, or there is none.
         /// </summary>
         private void explorer_SelectionChange()
         {
@@ -214,15 +215,12 @@ namespace talveno.outlook
             {
                 //for inline replies
                 MailItem mi = explorer.ActiveInlineResponse;
-                if (mi != null)
+                if (mi == null || EntryID != mi.EntryID)
                 {
-                    string id = mi.EntryID;
-                    if (EntryID != id)
+                    Microsoft.Office.Tools.CustomTaskPane pane = Globals.TalvenoAddIn.CustomTaskPanes.FirstOrDefault(p => !(p.Window is Inspector));
+                    if (pane != null)
                     {
-                        if (Globals.TalvenoAddIn.CustomTaskPanes.Any())
-                        {
-                            Globals.TalvenoAddIn.CustomTaskPanes.RemoveAt(0);
-                        }
+                        Globals.TalvenoAddIn.CustomTaskPanes.Remove(pane);
                     }
                 }
 

@@ -105,14 +105,16 @@ namespace talveno.outlook
                     ShowNoBanner();
                 }
 
-
-                pnlBanners.Visible = true;
-                this.Cursor = Cursors.Default;
-
             }
             catch (System.Exception ex)
             {
                 ErrorTracking.WriteEventException("Talveno", 90013, ex);
+            }
+            finally
+            {
+                // Shown again and the cursor restored also when building the list fails.
+                pnlBanners.Visible = true;
+                this.Cursor = Cursors.Default;
             }
         }
         private string GetRecipient()
