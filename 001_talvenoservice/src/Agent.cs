@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
 
@@ -63,8 +64,10 @@ namespace talveno.service
 
         /// <summary>
         /// Each user gets one entry "user|intervalMs|dueTime"; an entry is refreshed once it is due
-        /// and then removed, so the next tick recreates it with a fresh due time.
+        /// and then removed, so the next tick recreates it with a fresh due time. A tick that comes
+        /// while the previous one still runs waits for it, so only one works on the list at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void DoSignature(object state)
         {
             try
@@ -176,12 +179,16 @@ namespace talveno.service
 
                     ArrayList OutlookUsers = Talveno.Controller.Shared.Action.ConfigurationFile.GetUsersFromTalvenoOutlookConfig();
 
+                    // Each tick starts again from the 15-minute default, as the signature timer
+                    // does, so an interval raised earlier or after a failure does not stay.
+                    _WorkConfigInterval = 900000;
+
                     foreach (object OutlookUser in OutlookUsers)
                     {
                         ServerPullingTime = Configuration.GetConfigPollingTime(OutlookUser.ToString());
 
-                        // Unlike the signature timer, the config interval only ever grows to the
-                        // largest server value and never shrinks back.
+                        // The config interval grows to the largest server value of this tick and
+                        // never goes below the 15-minute default.
                         if (_WorkConfigInterval < Convert.ToInt32(TimeSpan.FromSeconds(ServerPullingTime).TotalMilliseconds)) // Default is 15 mins - miliseconds
                         {
                             _WorkConfigInterval = Convert.ToInt32(TimeSpan.FromSeconds(ServerPullingTime).TotalMilliseconds);
