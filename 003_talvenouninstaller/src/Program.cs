@@ -61,7 +61,7 @@ namespace talveno.uninstaller
 
                 // The result is null when the key is absent, which means nothing is removed for
                 // that version.
-                RegistryKey rDisabled = Registry.CurrentUser.OpenSubKey(RegPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                using RegistryKey rDisabled = Registry.CurrentUser.OpenSubKey(RegPath, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 if (rDisabled != null)
                 {
                     string[] valNames = rDisabled.GetValueNames();
@@ -102,7 +102,7 @@ namespace talveno.uninstaller
             try
             {
                 // This path has no version segment, so it is the same for every client version.
-                RegistryKey rClientSetup = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\Outlook\\Addins\\talveno.outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                using RegistryKey rClientSetup = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\Outlook\\Addins\\talveno.outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 if (rClientSetup != null)
                 {
                     string[] valNames = rClientSetup.GetValueNames();
