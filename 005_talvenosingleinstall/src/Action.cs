@@ -22,7 +22,7 @@ namespace talveno.single.install
                 // Any failure, such as an unregistered or invalid Source, is swallowed on purpose.
                 try
                 {
-                    EventLog _eventLog = new EventLog("Application", ".", Source);
+                    using EventLog _eventLog = new EventLog("Application", ".", Source);
                     byte[] binaryData = null;
 
                     using (MemoryStream memoryStream = new MemoryStream())
@@ -48,7 +48,7 @@ namespace talveno.single.install
                 // Failures are swallowed for the same reason as in WriteEventException.
                 try
                 {
-                    EventLog _eventLog = new EventLog("Application", ".", Source);
+                    using EventLog _eventLog = new EventLog("Application", ".", Source);
                     _eventLog.WriteEntry(Message, EventLogEntryType.Information, EventID);
 
                 }

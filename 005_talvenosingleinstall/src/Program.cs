@@ -466,8 +466,10 @@ namespace talveno.single.install
                     {
                         if (windowsService.Status == ServiceControllerStatus.Running)
                         {
-                            // Stop() does not wait for the Stopped state.
+                            // Stop() does not wait for the Stopped state, so the wait follows
+                            // it; the service must have let go of its files before the install.
                             windowsService.Stop();
+                            windowsService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         }
                     }
 
@@ -563,7 +565,7 @@ namespace talveno.single.install
             try
             {
 
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(RegPath, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(RegPath, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
 
                 if (key != null)
                 {
@@ -631,7 +633,7 @@ namespace talveno.single.install
 
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Outlook\Addins\talveno.outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Outlook\Addins\talveno.outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
 
                 if (key != null)
                 {

@@ -1978,7 +1978,7 @@ namespace Talveno.Controller.Shared
                         // Writing with a source that is not registered normally needs
                         // administrative rights. Any failure is swallowed so logging never breaks
                         // the caller.
-                        EventLog logEvent = new EventLog("Application", ".", Source);
+                        using EventLog logEvent = new EventLog("Application", ".", Source);
                         byte[] exceptionData = null;
                         // The exception text goes into the entry's binary data as UTF-8, not into
                         // the message text.
@@ -2004,7 +2004,7 @@ namespace Talveno.Controller.Shared
             {
                 try
                 {
-                    EventLog eventLogger = new EventLog("Application", ".", Source);
+                    using EventLog eventLogger = new EventLog("Application", ".", Source);
                     eventLogger.WriteEntry(Message, EventLogEntryType.Information, EventID);
                 }
                 catch
