@@ -84,8 +84,10 @@ namespace talveno.tests
         public void SignatureTimerRefreshesDueUsersAndOfASharedFolderOnlyTheCurrentOne()
         {
             Machine.Reset(Ann, Bob);
-            Services.WriteUser(Ann, Configuration: "{ \"agent_update_interval\": 1 }");
-            Services.WriteUser(Bob, Configuration: "{ \"agent_update_interval\": 1 }");
+            // The agent keeps due times to the whole second, so an interval of 2 s is not due at
+            // once, whatever the millisecond the first tick comes at.
+            Services.WriteUser(Ann, Configuration: "{ \"agent_update_interval\": 2 }");
+            Services.WriteUser(Bob, Configuration: "{ \"agent_update_interval\": 2 }");
             Register(Ann, Bob);
             Services.WriteUser(Ann, Title: "Director");
             Services.WriteUser(Bob, Title: "Director");
@@ -93,7 +95,7 @@ namespace talveno.tests
             Agent agent = StartAgent();
             Tick(agent, "DoSignature");
             Assert.DoesNotContain("Director", File.ReadAllText(Path.Combine(Machine.SignatureDir, "Talveno.htm")));
-            Thread.Sleep(2000);
+            Thread.Sleep(3000);
             Tick(agent, "DoSignature");
 
             Assert.Contains("Director", File.ReadAllText(Path.Combine(Machine.Value(Machine.AgentConfig, Ann, "SIGNATURE_BACKUP_DIR").Replace('\\', '/'), "NEW.htm")));
