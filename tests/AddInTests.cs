@@ -126,7 +126,7 @@ namespace talveno.tests
             Assert.Contains("height=\"60\"", mail.HTMLBody);
 
             // Each compose window toggles its own pane.
-            Inspector second = new Inspector { CurrentItem = Mail(mail.HTMLBody, "carl@client.example") };
+            Inspector second = new Inspector { CurrentItem = Mail("<p>plain</p>", "carl@client.example") };
             ribbon.btnBanners_Click(new RibbonControl { Context = second });
             Assert.Equal(2, addIn.CustomTaskPanes.Count);
             ribbon.btnBanners_Click(new RibbonControl { Context = second });
