@@ -1415,9 +1415,10 @@ namespace Talveno.Controller.Shared
                     }
                     // The bare signature-name temp file is removed on every call, whether or not
                     // activation ran.
-                    if (File.Exists(MSPath + @"\" + GetSignatureName(OutlookAddress)))
+                    string TempFile = MSPath + @"\" + GetSignatureName(OutlookAddress);
+                    if (File.Exists(TempFile))
                     {
-                        File.Delete(MSPath + @"\" + GetSignatureName(OutlookAddress));
+                        File.Delete(TempFile);
                     }
                     Success = true;
                 }
