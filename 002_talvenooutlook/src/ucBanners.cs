@@ -213,7 +213,7 @@ namespace talveno.outlook
 
                     pnlDetail.AutoSize = true;
                     pnlBanners.Controls.Add(pnlDetail);
-                    AddSeperator(p);
+                    AddSeparator(p);
                 }
 
 
@@ -242,7 +242,7 @@ namespace talveno.outlook
 
                     pnlDetail.AutoSize = true;
                     pnlBanners.Controls.Add(pnlDetail);
-                    AddSeperator(p);
+                    AddSeparator(p);
                 }
 
                 Font fNone = new Font("Microsoft Sans Serif", 10.0f);
@@ -415,7 +415,7 @@ namespace talveno.outlook
             pnlDetail.Controls.Add(rdo);
 
         }
-        private void AddSeperator(Padding pad)
+        private void AddSeparator(Padding pad)
         {
             Label lbl = new Label();
             lbl.AutoSize = false;

@@ -1274,8 +1274,8 @@ namespace Talveno.Controller.Shared
                     string[] VersionArray = OutlookVersion.Split('.');
                     if (VersionArray.Count() > 1)
                     {
-                        string OfficeVerion = (VersionArray[0] + "." + VersionArray[1]);
-                        if (OfficeVerion == "16.0")
+                        string OfficeVersion = (VersionArray[0] + "." + VersionArray[1]);
+                        if (OfficeVersion == "16.0")
                         {
                             if (RegistrySettings.HasRoamingSignatureEnabled(Email))
                             {
@@ -1678,36 +1678,36 @@ namespace Talveno.Controller.Shared
                 bool Success = false;
                 try
                 {
-                    string OutlookSingaturePath = CurrentUserDirectory.GetOutlookSignature(Email);
+                    string OutlookSignaturePath = CurrentUserDirectory.GetOutlookSignature(Email);
                     string Signature = GetSignatureName(Email);
-                    if (Directory.Exists(OutlookSingaturePath))
+                    if (Directory.Exists(OutlookSignaturePath))
                     {
-                        string HTMLFile = OutlookSingaturePath + Signature + ".htm";
+                        string HTMLFile = OutlookSignaturePath + Signature + ".htm";
                         if (File.Exists(HTMLFile))
                         {
                             File.Delete(HTMLFile);
                         }
-                        string RTFFile = OutlookSingaturePath + Signature + ".rtf";
+                        string RTFFile = OutlookSignaturePath + Signature + ".rtf";
                         if (File.Exists(RTFFile))
                         {
                             File.Delete(RTFFile);
                         }
-                        string TXTFile = OutlookSingaturePath + Signature + ".txt";
+                        string TXTFile = OutlookSignaturePath + Signature + ".txt";
                         if (File.Exists(TXTFile))
                         {
                             File.Delete(TXTFile);
                         }
                         // This also removes the bare file without an extension that AppendCampaign
                         // writes.
-                        string TalvenoSignatureFile = OutlookSingaturePath + Signature;
+                        string TalvenoSignatureFile = OutlookSignaturePath + Signature;
                         if (File.Exists(TalvenoSignatureFile))
                         {
                             File.Delete(TalvenoSignatureFile);
                         }
 
-                        if (Directory.Exists(OutlookSingaturePath + Signature + "_files"))
+                        if (Directory.Exists(OutlookSignaturePath + Signature + "_files"))
                         {
-                            Directory.Delete(OutlookSingaturePath + Signature + "_files", true);
+                            Directory.Delete(OutlookSignaturePath + Signature + "_files", true);
                         }
                     }
                     Success = true;
@@ -2298,7 +2298,7 @@ namespace Talveno.Controller.Shared
                     using (Microsoft.Win32.RegistryKey Key = Registry.Users.OpenSubKey(Path, RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.FullControl))
                     {
                         bool Key_Done = false;
-                        string IntialPath = "";
+                        string InitialPath = "";
                         string TempPath = "";
                         bool Path_Done = false;
                         if (Key != null)
@@ -2312,8 +2312,8 @@ namespace Talveno.Controller.Shared
                                     // match in enumeration order.
                                     foreach (string keyName in Key.GetSubKeyNames())
                                     {
-                                        IntialPath = Path + @"\" + keyName;
-                                        using (Microsoft.Win32.RegistryKey TempKey = Registry.Users.OpenSubKey(IntialPath, RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.FullControl))
+                                        InitialPath = Path + @"\" + keyName;
+                                        using (Microsoft.Win32.RegistryKey TempKey = Registry.Users.OpenSubKey(InitialPath, RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.FullControl))
                                         {
                                             if (TempKey != null)
                                             {
@@ -2326,7 +2326,7 @@ namespace Talveno.Controller.Shared
                                                     {
                                                         foreach (string tempKeyName in TempKey.GetSubKeyNames())
                                                         {
-                                                            TempPath = IntialPath + @"\" + tempKeyName;
+                                                            TempPath = InitialPath + @"\" + tempKeyName;
                                                             using (Microsoft.Win32.RegistryKey SubTempKey = Registry.Users.OpenSubKey(TempPath, RegistryKeyPermissionCheck.ReadSubTree, System.Security.AccessControl.RegistryRights.FullControl))
                                                             {
                                                                 // Key_Done is shared by every call, so once one
@@ -2840,12 +2840,12 @@ namespace Talveno.Controller.Shared
                                 // Double quotes are swapped for "~" so the JSON-like text can be
                                 // split on commas and matched without escaping. They are swapped
                                 // back before the value is written.
-                                string RoamignSignatureValue = registrykey.GetValue(Email + "_Roaming_New_Signature", "").ToString().Replace("\"", "~");
+                                string RoamingSignatureValue = registrykey.GetValue(Email + "_Roaming_New_Signature", "").ToString().Replace("\"", "~");
                                 // The value is rewritten only if it already contains the setting's
                                 // own name. A missing value reads as "" and is left alone.
-                                if (RoamignSignatureValue.Trim().ToLower().Contains("roaming_new_signature"))
+                                if (RoamingSignatureValue.Trim().ToLower().Contains("roaming_new_signature"))
                                 {
-                                    string[] Node = RoamignSignatureValue.Split(',');
+                                    string[] Node = RoamingSignatureValue.Split(',');
                                     foreach (string node in Node)
                                     {
                                         // Only the first comma-separated fragment starting with
@@ -2856,12 +2856,12 @@ namespace Talveno.Controller.Shared
                                             // Replace changes every occurrence of that fragment
                                             // text in the value, not only the fragment found by
                                             // the split.
-                                            RoamignSignatureValue = RoamignSignatureValue.Replace(node, "~value~:~" + DefaultName + "~");
+                                            RoamingSignatureValue = RoamingSignatureValue.Replace(node, "~value~:~" + DefaultName + "~");
                                             break;
                                         }
                                     }
-                                    RoamignSignatureValue = RoamignSignatureValue.Replace("~", "\"");
-                                    registrykey.SetValue(Email+"_Roaming_New_Signature", RoamignSignatureValue , RegistryValueKind.String);
+                                    RoamingSignatureValue = RoamingSignatureValue.Replace("~", "\"");
+                                    registrykey.SetValue(Email+"_Roaming_New_Signature", RoamingSignatureValue , RegistryValueKind.String);
                                 }
 
                                 string SignatureHTML = registrykey.GetValue(Email + "_signaturehtml", "").ToString().Replace("\"", "~");
