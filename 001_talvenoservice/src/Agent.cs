@@ -72,9 +72,9 @@ namespace talveno.service
         {
             try
             {
-                string strConfigLogFile = Talveno.Controller.Shared.Action.CurrentUserDirectory.GetTalvenoOutlookConfig();
+                string strOutlookConfigFile = Talveno.Controller.Shared.Action.CurrentUserDirectory.GetTalvenoOutlookConfig();
 
-                if (File.Exists(strConfigLogFile))
+                if (File.Exists(strOutlookConfigFile))
                 {
                     Talveno.Controller.Agent.Configuration Configuration = new Talveno.Controller.Agent.Configuration();
                     int ServerPullingTime = 900000;
@@ -98,13 +98,13 @@ namespace talveno.service
 
                     // Iterates over a copy because entries are removed from _SignaturePullingTime
                     // inside the loop.
-                    ArrayList loopTimar = new ArrayList();
-                    loopTimar.AddRange(_SignaturePullingTime);
+                    ArrayList loopPullingTime = new ArrayList();
+                    loopPullingTime.AddRange(_SignaturePullingTime);
                     Talveno.Controller.Agent.Signature Signature = new Talveno.Controller.Agent.Signature();
                     string strUser = "";
                     DateTime dtExpired = DateTime.Now;
 
-                    foreach (object OutlookUser in loopTimar)
+                    foreach (object OutlookUser in loopPullingTime)
                     {
                         strUser = OutlookUser.ToString().Split('|')[0];
                         // The due time is written and read back with the current culture's
@@ -146,8 +146,8 @@ namespace talveno.service
 
                     Signature = null;
                     Configuration = null;
-                    loopTimar.Clear();
-                    loopTimar = null;
+                    loopPullingTime.Clear();
+                    loopPullingTime = null;
                 }
             }
             catch (Exception Ex)
@@ -164,9 +164,9 @@ namespace talveno.service
         {
             try
             {
-                string strConfigLogFile = Talveno.Controller.Shared.Action.CurrentUserDirectory.GetTalvenoOutlookConfig();
+                string strOutlookConfigFile = Talveno.Controller.Shared.Action.CurrentUserDirectory.GetTalvenoOutlookConfig();
 
-                if (File.Exists(strConfigLogFile))
+                if (File.Exists(strOutlookConfigFile))
                 {
                     Talveno.Controller.Agent.Configuration Configuration = new Talveno.Controller.Agent.Configuration();
                     ArrayList ConfigDirectory = new ArrayList();

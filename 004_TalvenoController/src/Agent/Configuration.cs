@@ -89,7 +89,7 @@ namespace Talveno.Controller.Agent{
                 ArrayList foundAccounts = ConfigurationFile.GetUsersFromTalvenoOutlookConfig();
                 String Version = "";
                 String VersionApp = "";
-                Talveno.Controller.Object.Configuration CA = new Talveno.Controller.Object.Configuration();
+                Talveno.Controller.Object.Configuration ServerConfig = new Talveno.Controller.Object.Configuration();
                 String URL = "";
                 int IntVersion = 0;
                 int FileVersionNumber = 0;
@@ -108,9 +108,9 @@ namespace Talveno.Controller.Agent{
 
                         HttpWebRequest webRequest = WebRequest.Create(URL) as HttpWebRequest;
                         webRequest.Timeout = (1000 * 60) * 2;      // two minutes
-                        String apiCheck = APIAuthorization.GetAuthorizationKey();
-                        if (apiCheck.Trim().Length > 0){
-                            webRequest.Headers.Add("x-api-key", apiCheck);
+                        String apiKey = APIAuthorization.GetAuthorizationKey();
+                        if (apiKey.Trim().Length > 0){
+                            webRequest.Headers.Add("x-api-key", apiKey);
                         }
 
 
@@ -119,21 +119,21 @@ namespace Talveno.Controller.Agent{
                             if (response.StatusCode.ToString().ToLower().Trim() != "nocontent"){
                                 DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(Talveno.Controller.Object.Configuration));
                                 object objResponse = deserializer.ReadObject(response.GetResponseStream());
-                                CA = (Talveno.Controller.Object.Configuration)objResponse;
+                                ServerConfig = (Talveno.Controller.Object.Configuration)objResponse;
                             }else{
-                                CA = null;
+                                ServerConfig = null;
                             }                           
                         }
 
-                        if (CA != null && CA.success){
+                        if (ServerConfig != null && ServerConfig.success){
                             String email = EmailInput;
-                            if (CA.configuration.agent_log_enabled && email.ToLower().Trim() == Email.ToLower().Trim()){
+                            if (ServerConfig.configuration.agent_log_enabled && email.ToLower().Trim() == Email.ToLower().Trim()){
                                 DebugTracking.ClearLogFile();
                             }
-                            if (CA.configuration.agent_remote_update && CA.configuration.agent_remote_update_path.Trim() != ""){
+                            if (ServerConfig.configuration.agent_remote_update && ServerConfig.configuration.agent_remote_update_path.Trim() != ""){
                                 IntVersion = 0;
                                 // Get the version number from the path provided
-                                String[] buildNumbers = Path.GetDirectoryName(CA.configuration.agent_remote_update_path.Trim()).Split('\\');
+                                String[] buildNumbers = Path.GetDirectoryName(ServerConfig.configuration.agent_remote_update_path.Trim()).Split('\\');
                                 if (buildNumbers.Length > 1){
                                     FileVersionNumber = buildNumbers[buildNumbers.Length - 1].Split('.').Length;
 
@@ -174,12 +174,12 @@ namespace Talveno.Controller.Agent{
                                         }
 
                                         using (WebClient webClient = new WebClient()){
-                                            webClient.DownloadFile(CA.configuration.agent_remote_update_path.Trim(), UpdateAgent);
+                                            webClient.DownloadFile(ServerConfig.configuration.agent_remote_update_path.Trim(), UpdateAgent);
                                         }
                                     }
                                 }
                             }
-                            UpdateConfigFile(CA, Email.Trim(), VersionToUpdate);
+                            UpdateConfigFile(ServerConfig, Email.Trim(), VersionToUpdate);
                         }
                     }
                 }

@@ -34,7 +34,7 @@ namespace Talveno.Controller.Agent
         /// </summary>
         public bool SetTalvenoSignature(string Email, bool CalledFromAgent, string TalvenoApp = "")
         {
-            bool s = false;
+            bool success = false;
             try
             {
                 _CalledFromAgent = CalledFromAgent;
@@ -89,7 +89,7 @@ namespace Talveno.Controller.Agent
                 ErrorTracking.WriteEventException("Talveno", 30000, ex);
             }
 
-            return s;
+            return success;
         }
 
         /// <summary>
@@ -294,11 +294,11 @@ namespace Talveno.Controller.Agent
 
                 ConfigurationFile.AppendUserNode("TALVENO_INSTALL_DIRECTORY", AppDomain.CurrentDomain.BaseDirectory.Trim(), Agent, xmlnode);
                 Assembly assembly = Assembly.GetExecutingAssembly();
-                string[] tmp = assembly.FullName.Split(',');
+                string[] assemblyVersion = assembly.FullName.Split(',');
                 string TalvenoVersion = "";
-                if (tmp.Length > 1)
+                if (assemblyVersion.Length > 1)
                 {
-                    TalvenoVersion = tmp[1].Trim().Replace("Version=", "");
+                    TalvenoVersion = assemblyVersion[1].Trim().Replace("Version=", "");
                 }                
                 ConfigurationFile.AppendUserNode("TALVENO_VERSION", TalvenoVersion, Agent, xmlnode);
                 ConfigurationFile.AppendUserNode("AGENT_USER_LINK", "", Agent, xmlnode);
@@ -319,7 +319,7 @@ namespace Talveno.Controller.Agent
         /// </summary>
         private string CreateSignatureBackupDirectory(string CurrentEmail)
         {
-            string rd = "";
+            string backupDir = "";
 
             try
             {
@@ -328,11 +328,11 @@ namespace Talveno.Controller.Agent
 
                 // The two parts are joined without a separator, so CURRENT_USER_DIR must already
                 // end with a path separator.
-                rd = userDir + dirname;
+                backupDir = userDir + dirname;
 
-                if (!Directory.Exists(rd))
+                if (!Directory.Exists(backupDir))
                 {
-                    Directory.CreateDirectory(rd);
+                    Directory.CreateDirectory(backupDir);
                 }
             }
             catch (Exception ex)
@@ -340,7 +340,7 @@ namespace Talveno.Controller.Agent
                 ErrorTracking.WriteEventException("Talveno", 30005, ex);
             }
 
-            return rd;
+            return backupDir;
         }
 
         /// <summary>
@@ -405,10 +405,10 @@ namespace Talveno.Controller.Agent
                             if (recreateConfig)
                             { 
                                 // Delete current config directory for recreation
-                                string talvenoAD = _ConfigFileAgent.Replace("\\TalvenoAgentConfig.xml", "");
-                                if (Directory.Exists(talvenoAD))
+                                string agentConfigDir = _ConfigFileAgent.Replace("\\TalvenoAgentConfig.xml", "");
+                                if (Directory.Exists(agentConfigDir))
                                 {
-                                    Directory.Delete(talvenoAD, true);
+                                    Directory.Delete(agentConfigDir, true);
                                 }
                                 break;
                             }                            

@@ -63,9 +63,9 @@ namespace Talveno.Controller.Outlook
                         UpdateConfigFile();
 
                         // Save Agent Config
-                        Signature cfg = new Signature();
-                        cfg.SetTalvenoSignature(Email, false, TalvenoAppVersion);
-                        cfg = null;
+                        Signature agentSignature = new Signature();
+                        agentSignature.SetTalvenoSignature(Email, false, TalvenoAppVersion);
+                        agentSignature = null;
 
                         Result = "SUCCESS";
                     }
@@ -151,8 +151,8 @@ namespace Talveno.Controller.Outlook
 
                 // The default signature is set only if the signature file already exists in the
                 // Outlook signature folder.
-                string rd = CurrentUserDirectory.GetOutlookSignature(Email) + Talveno.Controller.Shared.Action.Talveno.GetSignatureName(Email) + ".htm";
-                if (File.Exists(rd))
+                string signatureFile = CurrentUserDirectory.GetOutlookSignature(Email) + Talveno.Controller.Shared.Action.Talveno.GetSignatureName(Email) + ".htm";
+                if (File.Exists(signatureFile))
                 {
                     Talveno.Controller.Shared.Action.Talveno.SetDefaultSignature(Email);
                 }
@@ -223,10 +223,10 @@ namespace Talveno.Controller.Outlook
                 if (RetryUpdate)
                 {
                     _Logs.Add("UpdateConfigFile|Retry Update");
-                    string rd = CurrentUserDirectory.GetTalvenoOutlookConfig();
-                    if(File.Exists(rd))
+                    string configFile = CurrentUserDirectory.GetTalvenoOutlookConfig();
+                    if(File.Exists(configFile))
                     {
-                        File.Delete(rd);
+                        File.Delete(configFile);
                     }
 
                     ConfigurationFile.GetTalvenoOutlookConfig(true);

@@ -366,15 +366,15 @@ namespace Talveno.Controller.Shared
                 string FilePath = "";
                 try
                 {
-                    string sigstrpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
+                    string FolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
                     // The same file as CurrentUserDirectory.GetTalvenoDebugConfig, which
                     // IsDebugEnabled reads.
                     string filename = "TalvenoDebugConfig.xml";
 
-                    FilePath = sigstrpath + "\\" + filename;
-                    if (!Directory.Exists(sigstrpath))
+                    FilePath = FolderPath + "\\" + filename;
+                    if (!Directory.Exists(FolderPath))
                     {
-                        Directory.CreateDirectory(sigstrpath);
+                        Directory.CreateDirectory(FolderPath);
                     }
 
                     // The file is created once with DEBUGCODE FALSE, so logging stays off until
@@ -911,17 +911,17 @@ namespace Talveno.Controller.Shared
                 string FilePath = "";
                 try
                 {
-                    string sigstrpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
+                    string FolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
                     string filename = "TalvenoDebugLog.txt";
 
-                    FilePath = sigstrpath + "\\" + filename;
+                    FilePath = FolderPath + "\\" + filename;
                     // The log file is only created while debugging is on. When it is off, the path
                     // is still returned, and reading it fails inside the caller's catch.
                     if (DebugTracking.IsDebugEnabled())
                     {
-                        if (!Directory.Exists(sigstrpath))
+                        if (!Directory.Exists(FolderPath))
                         {
-                            Directory.CreateDirectory(sigstrpath);
+                            Directory.CreateDirectory(FolderPath);
                         }
 
                         if (!File.Exists(FilePath))
@@ -952,7 +952,7 @@ namespace Talveno.Controller.Shared
                     // replaced with "~" by WriteDebugLine, so a normal line splits into exactly 3
                     // parts.
                     string[] Data = LogInput.Split(',');
-                    string EncodeData = "";
+                    string LogKey = "";
                     string DebugData = "";
                     bool FirstEncounter = false;
                     // Only the source and message are used for the duplicate check, so a message
@@ -961,14 +961,14 @@ namespace Talveno.Controller.Shared
                     // written.
                     if (Data.Length == 3)
                     {
-                        EncodeData = Data[0] + "," + Data[1];
+                        LogKey = Data[0] + "," + Data[1];
                     }
                     // Each line rereads the whole log, so the cost grows with the log size.
                     // ClearLogFile caps the file at about 100,000 bytes.
                     using (StreamReader sr = new StreamReader(GetDebugLog()))
                     {
                         DebugData = sr.ReadToEnd();
-                        if (!DebugData.Contains(EncodeData))
+                        if (!DebugData.Contains(LogKey))
                         {
                             FirstEncounter = true;
                         }
@@ -1739,8 +1739,8 @@ namespace Talveno.Controller.Shared
                     string sTalvenoContent = File.ReadAllText(FilePath, System.Text.Encoding.GetEncoding(1252));
                     string TalvenoCampaignUserURL = ConfigurationFile.GetTalvenoConfigValue("AGENT_USER_LINK", Email);
                     //Remove dupes from user sig and place it in a txt file
-                    string FilePath2 = Talveno.CleanUpDup(sTalvenoContent, SignatureDirectory);
-                    string[] lines = System.IO.File.ReadAllLines(FilePath2, System.Text.Encoding.GetEncoding(1252));
+                    string TempPath = Talveno.CleanUpDup(sTalvenoContent, SignatureDirectory);
+                    string[] lines = System.IO.File.ReadAllLines(TempPath, System.Text.Encoding.GetEncoding(1252));
                     sTalvenoContent = "";
                     foreach (string line in lines)
                     {
@@ -1749,20 +1749,20 @@ namespace Talveno.Controller.Shared
                         sTalvenoContent = sTalvenoContent + line.Replace("</body>", "").Replace("</html>", "") + Environment.NewLine;
                     }
                     //Copy in the new campaign
-                    string APath = CurrentUserDirectory.GetTalvenoBackupDirectoryByUser(Email.Trim());
-                    if (File.Exists(APath + @"\NEW.htm"))
+                    string BackupPath = CurrentUserDirectory.GetTalvenoBackupDirectoryByUser(Email.Trim());
+                    if (File.Exists(BackupPath + @"\NEW.htm"))
                     {
                         // The target here has no ".htm", so the file written is the bare signature
                         // name, not the .htm that FilePath points to.
-                        File.Copy(APath + @"\NEW.htm", CurrentUserDirectory.GetOutlookSignature(Email) + GetSignatureName(Email), true);
+                        File.Copy(BackupPath + @"\NEW.htm", CurrentUserDirectory.GetOutlookSignature(Email) + GetSignatureName(Email), true);
                     }
                     // The banner content is read from the bare signature-name file copied above,
                     // and ActivateTalvenoSignature deletes that file after activation. This step
                     // therefore depends on that file being present when it runs.
-                    string[] lineOfContents2 = File.ReadAllLines(SignatureDirectory + @"\" + GetSignatureName(Email), System.Text.Encoding.GetEncoding(1252));
-                    File.Delete(FilePath2);
+                    string[] CampaignLines = File.ReadAllLines(SignatureDirectory + @"\" + GetSignatureName(Email), System.Text.Encoding.GetEncoding(1252));
+                    File.Delete(TempPath);
                     //Append user sig to campaign
-                    foreach (string line in lineOfContents2)
+                    foreach (string line in CampaignLines)
                     {
                         sTalvenoContent = sTalvenoContent + line.Replace("</body>", "").Replace("</html>", "") + Environment.NewLine;
                     }
@@ -1789,20 +1789,20 @@ namespace Talveno.Controller.Shared
             {
                 try
                 {
-                    string APath = CurrentUserDirectory.GetTalvenoBackupDirectoryByUser(Email.Trim());
-                    DebugTracking.WriteDebugLine("Shared Action", "ActivateTalvenoSignature - FILE EXIST " + APath + @"\NEW.htm");
-                    if (File.Exists(APath + @"\NEW.htm"))
+                    string BackupPath = CurrentUserDirectory.GetTalvenoBackupDirectoryByUser(Email.Trim());
+                    DebugTracking.WriteDebugLine("Shared Action", "ActivateTalvenoSignature - FILE EXIST " + BackupPath + @"\NEW.htm");
+                    if (File.Exists(BackupPath + @"\NEW.htm"))
                     {
                         // The backup NEW.htm overwrites any existing banner .htm. If it is
                         // missing, nothing is copied and the state is only logged.
-                        File.Copy(APath + @"\NEW.htm", CurrentUserDirectory.GetOutlookSignature(Email) + GetSignatureName(Email) + ".htm", true);
+                        File.Copy(BackupPath + @"\NEW.htm", CurrentUserDirectory.GetOutlookSignature(Email) + GetSignatureName(Email) + ".htm", true);
                     }
                     else
                     {
-                        DebugTracking.WriteDebugLine("Shared Action", "ActivateTalvenoSignature - FILE DOES NOT EXIST " + APath + @"\NEW.htm");
-                        if (Directory.Exists(APath))
+                        DebugTracking.WriteDebugLine("Shared Action", "ActivateTalvenoSignature - FILE DOES NOT EXIST " + BackupPath + @"\NEW.htm");
+                        if (Directory.Exists(BackupPath))
                         {
-                            DebugTracking.WriteDebugLine("Shared Action", "ActivateTalvenoSignature - DIRECTORY EXIST " + APath);
+                            DebugTracking.WriteDebugLine("Shared Action", "ActivateTalvenoSignature - DIRECTORY EXIST " + BackupPath);
                         }
                     }
                 }
@@ -2374,15 +2374,15 @@ namespace Talveno.Controller.Shared
                 // The value is the name encoded as UTF-16LE with three extra bytes left at zero
                 // after it, so the name always ends with a terminating zero. For example, "Ab"
                 // gives 4 bytes of text followed by 3 zero bytes, 7 bytes in all.
-                byte[] BinarySig1 = Encoding.Unicode.GetBytes(Input);
+                byte[] BinarySignature = Encoding.Unicode.GetBytes(Input);
                 // The array is sized from the encoded length, so an empty input still gives a
                 // 3-byte array of zeros.
-                byte[] NewArray = new byte[BinarySig1.Length + 3];
+                byte[] NewArray = new byte[BinarySignature.Length + 3];
                 try
                 {
-                    for (int i = 0; i < (BinarySig1.Length); i++)
+                    for (int i = 0; i < (BinarySignature.Length); i++)
                     {
-                        NewArray[i] = BinarySig1[i];
+                        NewArray[i] = BinarySignature[i];
                     }
                 }
                 catch (Exception ex)
@@ -3236,13 +3236,13 @@ namespace Talveno.Controller.Shared
                 string FilePath = "";
                 try
                 {
-                    string sigstrpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
-                    if (!Directory.Exists(sigstrpath))
+                    string FolderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\talveno";
+                    if (!Directory.Exists(FolderPath))
                     {
-                        Directory.CreateDirectory(sigstrpath);
+                        Directory.CreateDirectory(FolderPath);
                     }
 
-                    FilePath = sigstrpath + @"\TalvenoAuth.xml";
+                    FilePath = FolderPath + @"\TalvenoAuth.xml";
                 }
                 catch (Exception ex)
                 {
