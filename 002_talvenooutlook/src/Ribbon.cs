@@ -140,7 +140,6 @@ namespace talveno.outlook
             {
                 Inspector i = (control.Context as Inspector);
                 MailItem mi = null;
-                _Application oApp = Globals.TalvenoAddIn.Application;
 
                 ucBanners ucb = new ucBanners();
                 string Banner = "";

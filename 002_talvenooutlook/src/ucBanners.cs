@@ -245,7 +245,6 @@ namespace talveno.outlook
                     AddSeparator(p);
                 }
 
-                Font fNone = new Font("Microsoft Sans Serif", 10.0f);
                 AddLabel("No other banners to choose from", fH1, p, Color.LightGray);
             }
             else

@@ -76,7 +76,7 @@ namespace talveno.uninstaller
                                 // The two integers read here are discarded. The match below
                                 // searches the whole value, header included.
                                 br.ReadInt32();
-                                int strLength = br.ReadInt32();
+                                br.ReadInt32();
                             }
 
                             // Binary values are decoded as UTF-16, then matched case-insensitively

@@ -45,10 +45,10 @@ namespace talveno.single.install
                         {
                             // The name is matched by substring and without regard to case, so
                             // "/TargetDir=" and "targetdir=" both match.
-                            _ValueName = arg.Split('=')[0].ToString().ToLower().Trim();
+                            _ValueName = arg.Split('=')[0].ToLower().Trim();
                             // Only the text between the first and second '=' is kept. A value that
                             // itself contains '=' is cut short.
-                            _OptionValue = arg.Split('=')[1].ToString().Trim();
+                            _OptionValue = arg.Split('=')[1].Trim();
 
                             if (_ValueName.Contains("targetdir"))
                             {
@@ -304,7 +304,7 @@ namespace talveno.single.install
 
                         if (_Data.Count() > 0)
                         {
-                            _Result = _Data[0].ToString().Trim();
+                            _Result = _Data[0].Trim();
                         }
                     }
                 }
@@ -645,7 +645,7 @@ namespace talveno.single.install
                         // only if it already exists.
                         if (_Name.ToLower().Trim() == "loadbehavior")
                         {
-                            key.SetValue(_Name, 03);
+                            key.SetValue(_Name, 3);
                             break;
                         }
                     }

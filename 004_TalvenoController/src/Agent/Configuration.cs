@@ -3,7 +3,6 @@ using System.Collections;
 using System.Net;
 using System.Web;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.Serialization.Json;
 using System.Xml;
 using Talveno.Controller.Object;
@@ -28,9 +27,9 @@ namespace Talveno.Controller.Agent{
             try{
                 String ConfigValue = ConfigurationFile.GetTalvenoConfigValue("AGENT_UPDATE_INTERVAL", Email.Trim()).Trim();
 
-                int TryChange = 0;
-                if (Int32.TryParse(ConfigValue, out TryChange)){
-                    PollTime = Convert.ToInt32(ConfigValue);
+                int ParsedTime = 0;
+                if (Int32.TryParse(ConfigValue, out ParsedTime)){
+                    PollTime = ParsedTime;
                 }
             }catch(Exception err){
                 ErrorTracking.WriteEventException("Talveno", 80001, err);
@@ -44,9 +43,9 @@ namespace Talveno.Controller.Agent{
             try{
                 String ConfigValue = ConfigurationFile.GetTalvenoConfigValue("AGENT_CONFIGURATION_INTERVAL", Email.Trim()).Trim();
 
-                int TryChange = 0;
-                if (Int32.TryParse(ConfigValue, out TryChange)){
-                    PollTime = Convert.ToInt32(ConfigValue);
+                int ParsedTime = 0;
+                if (Int32.TryParse(ConfigValue, out ParsedTime)){
+                    PollTime = ParsedTime;
                 }
                     
             }catch(Exception err){
@@ -126,8 +125,7 @@ namespace Talveno.Controller.Agent{
                         }
 
                         if (ServerConfig != null && ServerConfig.success){
-                            String email = EmailInput;
-                            if (ServerConfig.configuration.agent_log_enabled && email.ToLower().Trim() == Email.ToLower().Trim()){
+                            if (ServerConfig.configuration.agent_log_enabled && EmailInput.ToLower().Trim() == Email.ToLower().Trim()){
                                 DebugTracking.ClearLogFile();
                             }
                             if (ServerConfig.configuration.agent_remote_update && ServerConfig.configuration.agent_remote_update_path.Trim() != ""){
@@ -166,9 +164,6 @@ namespace Talveno.Controller.Agent{
 
                                     String UpdateAgent = CurrentUserDirectory.GetTalvenoUpdate();
                                     if (UpdateAgent.Trim() != ""){
-                                        String directoryName = Path.GetDirectoryName(UpdateAgent);
-                                        String fileName = Path.GetFileName(UpdateAgent);
-
                                         if (File.Exists(UpdateAgent)) {
                                             File.Delete(UpdateAgent);
                                         }

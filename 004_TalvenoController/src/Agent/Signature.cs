@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Text.RegularExpressions;
 using System.Xml;
-using System.Reflection.Emit;
 using static Talveno.Controller.Shared.Action;
 using Talveno.Controller.Object;
 using System.Text;

@@ -28,9 +28,7 @@ namespace Talveno.Controller.Outlook
                     BannerURL = String.Format("https://campaigns.example/campaign_selection?user={0}&recipient={1}", Uri.EscapeDataString(Email), Uri.EscapeDataString(Recipient));
                 }
 
-                UserBanner ub = new UserBanner();
-                ub = CallBannerApi(Email);
-                return ub;
+                return CallBannerApi(Email);
             }
             catch(Exception ex)
             {

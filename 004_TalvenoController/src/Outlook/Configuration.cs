@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Collections;
 using System.Linq;
 using System.Xml;
@@ -258,7 +257,7 @@ namespace Talveno.Controller.Outlook
             {
                 // Returns the Windows SID string of the current user. If there is no user, the
                 // exception goes to the caller.
-                CurrentUserId = WindowsIdentity.GetCurrent().User.Value.ToString();
+                CurrentUserId = WindowsIdentity.GetCurrent().User.Value;
             }
             finally { }
 

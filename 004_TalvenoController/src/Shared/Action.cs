@@ -437,7 +437,7 @@ namespace Talveno.Controller.Shared
                             {
                                 // FirstOrDefault is null for a USER with no EMAIL, and .Value then
                                 // throws. The catch makes the whole list null, not partial.
-                                UserList.Add(xUser.Elements("EMAIL").FirstOrDefault().Value.ToString());
+                                UserList.Add(xUser.Elements("EMAIL").FirstOrDefault().Value);
                             }
                         }
                     }
@@ -773,7 +773,7 @@ namespace Talveno.Controller.Shared
                         {
                             foreach (XElement xUser in xUsers.Elements("USER"))
                             {
-                                UserList.Add(xUser.Elements("EMAIL").FirstOrDefault().Value.ToString());
+                                UserList.Add(xUser.Elements("EMAIL").FirstOrDefault().Value);
                             }
                         }
                     }
@@ -1048,7 +1048,7 @@ namespace Talveno.Controller.Shared
                         ArrayList DomainList = new ArrayList();
                         if (EmailArray.Length != 0)
                         {
-                            DomainList.Add(EmailArray[1].ToString());
+                            DomainList.Add(EmailArray[1]);
                         }
                         string Name = "";
                         for (int i = 1; i < MailOut.Recipients.Count + 1; i++)
@@ -1083,13 +1083,13 @@ namespace Talveno.Controller.Shared
                                 }
                             }
                         }
-                        DomainList.Remove(EmailArray[1].ToString());
+                        DomainList.Remove(EmailArray[1]);
                         TalvenoTag = "someone@";
                         // All recipients in the sender's domain give "someone@" plus that domain.
                         // Two or more external domains give "", meaning there is no single target.
                         if (DomainList.Count == 0)
                         {
-                            TalvenoTag = TalvenoTag + EmailArray[1].ToString();
+                            TalvenoTag = TalvenoTag + EmailArray[1];
                         }
                         else if (DomainList.Count == 1)
                         {
@@ -2739,8 +2739,6 @@ namespace Talveno.Controller.Shared
                     byte[] hex = (byte[])registrykey.GetValue("Account Name");
                     if (hex != null)
                     {
-                        // hexVal is computed from the raw bytes but not read afterwards.
-                        string hexVal = BitConverter.ToString(hex).Replace("-", "");
                         string data = Encoding.Unicode.GetString(hex).Replace("\0", "");
                         if (data.ToLower().Trim() == ProfileName.ToLower().Trim())
                         {
@@ -2788,7 +2786,7 @@ namespace Talveno.Controller.Shared
                             // The previous default is recorded only when it differs from the
                             // banner name. Running this again after activation keeps the first
                             // recorded default and does not overwrite it with the banner name.
-                            if ((TalvenoDefaultSig != null) && (TalvenoDefaultSig.ToString().ToLower().Trim() != Talveno.GetSignatureName(Email).ToLower()))
+                            if ((TalvenoDefaultSig != null) && (TalvenoDefaultSig.ToLower().Trim() != Talveno.GetSignatureName(Email).ToLower()))
                             {
                                 // The previous default is saved to the agent config before the
                                 // registry is changed, so an uninstall can restore it later.
@@ -2992,7 +2990,7 @@ namespace Talveno.Controller.Shared
                                         // Convert.ToBoolean accepts "True" or "False" in any case.
                                         // Any other text throws, and the catch leaves debugging
                                         // off.
-                                        Result = Convert.ToBoolean(xDebugSetting.Elements("DEBUGCODE").FirstOrDefault().Value.ToString());
+                                        Result = Convert.ToBoolean(xDebugSetting.Elements("DEBUGCODE").FirstOrDefault().Value);
                                     }
                                 }
                             }
